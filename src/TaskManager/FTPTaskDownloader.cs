@@ -141,7 +141,7 @@ namespace LabelWorkStation.TaskManager
             {
                 string filename = Path.GetFileName(ImgPath);
 
-                string localfilepath = DownloadFilePath + "\\" + filename; //本地路径
+                string localfilepath = Path.Combine(DownloadFilePath, filename); //本地路径
                 string ftppath = ImgPath;         //对应的ftp路径
 
                 if (localfilepath == "" ||localfilepath == null || ftppath == "" || ftppath == null) return; //若两路径中存在为空或者null   则直接退出函数

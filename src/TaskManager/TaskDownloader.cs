@@ -38,7 +38,8 @@ namespace LabelWorkStation.TaskManager
         /// 开始下载线程
         /// </summary>
         /// <param name="ossKey">OSS 对象名称</param>
-        public void BeginDownloadThread(string ossKey)
+        /// <param name="localPath">本地保存文件夹（未使用，保存路径取自配置）</param>
+        public void BeginDownloadThread(string ossKey, string localPath)
         {
             // 设置本次任务的下载文件时需要用到的参数
             this.OssKey = ossKey;
