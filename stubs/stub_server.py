@@ -15,6 +15,9 @@ DATA = sys.argv[2] if len(sys.argv) > 2 else "/tmp/labelws-stubs"
 
 
 class Handler(BaseHTTPRequestHandler):
+    def log_message(self, *args):
+        pass
+
     def answer(self, code, body):
         self.send_response(code)
         self.send_header("Content-Length", str(len(body)))
