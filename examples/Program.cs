@@ -50,10 +50,17 @@ namespace LabelWorkStation.Example
             // HTTP 图像数据
             var pictures = args[2].Split(',').Select(p => p.Split(':')).Select(p => new ImgPicture { name = p[0], length = Convert.ToInt32(p[1]) }).ToList();
             var imgData = new HTTPTaskDownloader().BeginDownloadThread(new ImgMess { key = args[1], pictures = pictures });
-            Console.WriteLine("image data {0}: {1} pictures", args[1], imgData.Data.Count);
-            foreach (var img in imgData.Data)
+            if (imgData == null)
             {
-                Console.WriteLine("  {0}: {1} bytes", img.Name, img.Byte.Length);
+                Console.WriteLine("image data {0}: failed", args[1]);
+            }
+            else
+            {
+                Console.WriteLine("image data {0}: {1} pictures", args[1], imgData.Data.Count);
+                foreach (var img in imgData.Data)
+                {
+                    Console.WriteLine("  {0}: {1} bytes", img.Name, img.Byte.Length);
+                }
             }
 
             // 标注结果上传

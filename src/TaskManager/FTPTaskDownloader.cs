@@ -161,10 +161,10 @@ namespace LabelWorkStation.TaskManager
             catch (Exception ex)
             {
                 RuntimeLogger.LogException(ex, String.Format("下载对象{0}失败.", ImgPath));
-                DirectoryInfo dir = new DirectoryInfo(PkgFolderPath);
-                if (dir.Exists)
+                FileInfo file = new FileInfo(Path.Combine(DownloadFilePath, Path.GetFileName(ImgPath)));
+                if (file.Exists)
                 {
-                    dir.Delete(true);
+                    file.Delete();
                 }
                 DownloadStatusChangeEvent(ImgPath, PkgDldStatus.Fail);
             }

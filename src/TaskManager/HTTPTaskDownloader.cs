@@ -54,9 +54,8 @@ namespace LabelWorkStation.TaskManager
                 _imgData = new ImgData();
                 //HTTP传字节流
                 byte[] allInfo = this.GetImgInfo(_imgMess.key);
-                // 拆分字节流
-                this.GetImgData(allInfo);
-                return _imgData;
+                // 拆分字节流，出错时为 null
+                return this.GetImgData(allInfo);
             }
             catch (Exception ex)
             {

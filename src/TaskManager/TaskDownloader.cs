@@ -138,14 +138,15 @@ namespace LabelWorkStation.TaskManager
                     using (var requestStream = ossObject.Content)
                     {
                         byte[] buf = new byte[1024];
-                        var fs = File.Open(DownloadFilePath, FileMode.OpenOrCreate);
-                        var len = 0;
-                        // 通过输入流将文件的内容读取到文件或者内存中。
-                        while ((len = requestStream.Read(buf, 0, 1024)) != 0)
+                        using (var fs = File.Open(DownloadFilePath, FileMode.OpenOrCreate))
                         {
-                            fs.Write(buf, 0, len);
+                            var len = 0;
+                            // 通过输入流将文件的内容读取到文件或者内存中。
+                            while ((len = requestStream.Read(buf, 0, 1024)) != 0)
+                            {
+                                fs.Write(buf, 0, len);
+                            }
                         }
-                        fs.Close();
                     }
                     RuntimeLogger.LogInfo(String.Format("下载{0}成功,位于{1}", OssKey, DownloadFilePath));
                     // 文件解压

@@ -50,6 +50,8 @@ namespace LabelWorkStation.TaskManager
         private Dictionary<string, bool> _isDownloaderBusy = new Dictionary<string, bool>();
         private int _downloaderCount = Config.PkgDownloaderCount;
         private bool _isInited = false;
+        // 下载器在各自线程中完成，计数和状态的更新需互斥
+        private readonly object _statusLock = new object();
 
         protected TaskDownloaderContainer()
         {
@@ -136,12 +138,15 @@ namespace LabelWorkStation.TaskManager
             Events.Publish(new TaskDldStatusChangeEvent { ImagePath = imagePath, DldStatus = status },action => action());
 
             #region CommonModule提示框处理多去
-            if (TipMessage.DgkCount == 0) return;
-            else if(status == PkgDldStatus.Fail) TipMessage.DgkFail++;
-            else if(status == PkgDldStatus.Success) TipMessage.DgkSuc++;
-            if (TipMessage.DgkCount == TipMessage.DgkSuc + TipMessage.DgkFail)
+            lock (_statusLock)
             {
-                if (TipMessage.isOpen == true) TipMessage.CloseWindow();
+                if (TipMessage.DgkCount == 0) return;
+                else if(status == PkgDldStatus.Fail) TipMessage.DgkFail++;
+                else if(status == PkgDldStatus.Success) TipMessage.DgkSuc++;
+                if (TipMessage.DgkCount == TipMessage.DgkSuc + TipMessage.DgkFail)
+                {
+                    if (TipMessage.isOpen == true) TipMessage.CloseWindow();
+                }
             }
             #endregion
         }
@@ -160,7 +165,10 @@ namespace LabelWorkStation.TaskManager
 
         private void downLoader_DownloadCompleteEvent(string downloaderKey)
         {
-            _isDownloaderBusy[downloaderKey] = false;
+            lock (_statusLock)
+            {
+                _isDownloaderBusy[downloaderKey] = false;
+            }
         }
 
 

@@ -108,6 +108,8 @@ namespace LabelWorkStation.Tests
             Assert.Equal(new[] { "images/" + name + " Downloading", "images/" + name + " Success" }, DownloadFromFtp("images/" + name, localPath).Statuses);
 
             Assert.Equal(new[] { "images/missing.jpg Downloading", "images/missing.jpg Fail" }, DownloadFromFtp("images/missing.jpg", localPath).Statuses);
+            // 失败只影响本图像：已下载的图像留在本地文件夹
+            Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(localPath, name)));
         }
 
         private class TestDownloaderContainer : TaskDownloaderContainer { }

@@ -29,5 +29,15 @@ namespace LabelWorkStation.Tests
             Assert.Equal("MOVE X10 Y20", Encoding.UTF8.GetString(client.MsgByteArr));
             client.Close();
         }
+
+        [Fact]
+        public void SendBeforeConnectIsReportedAsSendError()
+        {
+            var client = new TCPCommClient();
+            client.Init();
+            client.SetSendIpAndPort(ConfigurationManager.AppSettings["GantryIP"], Convert.ToInt32(ConfigurationManager.AppSettings["GantryPort"]));
+            client.Send("MOVE X10 Y20");
+            Assert.True(client.IsSendError);
+        }
     }
 }

@@ -1,6 +1,7 @@
 using LabelWorkStation.Models.Enum;
 using LabelWorkStation.Models.WebApi;
 using LabelWorkStation.TaskManager;
+using LabelWorkStation.Utility;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -27,8 +28,8 @@ namespace LabelWorkStation.Tests
             Assert.Equal(new byte[] { 1, 2, 3 }, imgData.Data[0].Byte);
             Assert.Equal(new byte[] { 4, 5, 6, 7, 8 }, imgData.Data[1].Byte);
 
-            // 未知的 key：没有图像数据
-            Assert.Empty(new HTTPTaskDownloader().BeginDownloadThread(new ImgMess { key = "unknown", pictures = pictures }).Data);
+            // 未知的 key：请求失败，没有图像数据
+            Assert.Null(new HTTPTaskDownloader().BeginDownloadThread(new ImgMess { key = "unknown", pictures = pictures }));
         }
 
         // 与 InitTaskUploaders、UploadPkg 相同的创建、挂接和调用方式
@@ -52,6 +53,18 @@ namespace LabelWorkStation.Tests
             Assert.Contains(json, Directory.GetFiles(kept).Select(File.ReadAllText));
 
             Assert.Equal("_UpLoader_0 " + PkgUldStatus.UploadFail, Upload("rects: 1 2 30 40"));
+
+            // 提交出错（地址无效）：同样报告失败
+            string url = Config.URLController.PostPlotContentURL;
+            Config.URLController.PostPlotContentURL = url + "_missing";
+            try
+            {
+                Assert.Equal("_UpLoader_0 " + PkgUldStatus.UploadFail, Upload(json));
+            }
+            finally
+            {
+                Config.URLController.PostPlotContentURL = url;
+            }
         }
     }
 }

@@ -112,7 +112,7 @@ namespace LabelWorkStation.TaskManager
                 Socket handler = (Socket)ar.AsyncState;
                 handler.EndConnect(ar);
             }
-            catch (SocketException ex)
+            catch (Exception ex)
             {
                 RuntimeLogger.LogException(ex, "TCP连接时出错", "TCPCommClient", "ConnectCallback");
             }
@@ -130,11 +130,13 @@ namespace LabelWorkStation.TaskManager
         {
             try
             {
+                this._isSendError = false;
                 this._socket.BeginSend(byteData, 0, byteData.Length, SocketFlags.None,
                     new AsyncCallback(SendCallback), this._socket);
             }
             catch (SocketException ex)
             {
+                this._isSendError = true;
                 RuntimeLogger.LogException(ex, "TCP发送时出错", "ConnectCallback", "Send(byte[] byteData)");
             }
         }
@@ -148,8 +150,9 @@ namespace LabelWorkStation.TaskManager
 
                 int sendSize = handler.EndSend(ar);
             }
-            catch (SocketException ex)
+            catch (Exception ex)
             {
+                this._isSendError = true;
                 RuntimeLogger.LogException(ex, "TCP发送时出错", "ConnectCallback", "SendCallback");
             }
         }
@@ -222,7 +225,7 @@ namespace LabelWorkStation.TaskManager
                     this.Close();//对端断开时关闭连接
                 }
             }
-            catch (SocketException ex)
+            catch (Exception ex)
             {
                 RuntimeLogger.LogException(ex, "TCP接收消息时出错", "ConnectCallback", "ReceiveCallback");
             }

@@ -52,6 +52,7 @@ namespace LabelWorkStation.TaskManager
                 catch (Exception ex)
                 {
                     RuntimeLogger.LogException(ex, "图像标注信息提交错误", "TaskUploader", "SubmitLabelInfo");
+                    UploadStatusChangeEvent.Invoke(UploaderKey, PkgUldStatus.UploadFail);
                 }
             });
             thread.Start();
@@ -82,6 +83,7 @@ namespace LabelWorkStation.TaskManager
                 catch (Exception ex)
                 {
                     RuntimeLogger.LogException(ex, "图像标注信息提交错误", "TaskUploader", "SubmitLabelInfo");
+                    UploadStatusChangeEvent.Invoke(UploaderKey, PkgUldStatus.UploadFail);
                 }
             });
             thread.Start();

@@ -21,6 +21,8 @@ namespace LabelWorkStation.TaskManager
 
         int _uploaderCount = Config.PkgUploaderCount;
         bool _isInited = false;
+        // 上传器在各自线程中完成，计数和状态的更新需互斥
+        readonly object _statusLock = new object();
 
         public IEventAggregator Events { get; set; }
 
@@ -70,26 +72,29 @@ namespace LabelWorkStation.TaskManager
 
         protected void upLoader_UPloadStatusChangeEvent(string uploaderKey, PkgUldStatus status)
         {
-            if (status == PkgUldStatus.Uploaded)
+            lock (_statusLock)
             {
-                TipMessage.DgkSuc++;
-            }
-            else if (status == PkgUldStatus.UploadFail)
-            {
-                TipMessage.DgkFail++;
-            }
-            _isUploaderBusy[uploaderKey] = false;
-            if (TipMessage.DgkCount == TipMessage.DgkSuc + TipMessage.DgkFail)
-            {
-                var count = TipMessage.DgkCount;
-                var suc = TipMessage.DgkSuc;
-                var fail = TipMessage.DgkFail;
-                TipMessage.CloseWindow();
-                TipMessage.that.Dispatcher.Invoke(() => {
-                    TipMessage.Show("提示", string.Concat("标注文件，提交完成\n 共计:", count,"\n成功回传:",suc,"\n失败回传:",fail), @"../../IconPic/提示.png", WindowType.WorkSpace);
-                    Models.MessageEvent.WorkSpaceMsgToDataSource message = new Models.MessageEvent.WorkSpaceMsgToDataSource();
-                    Events.Publish(message, action => action());
-                });
+                if (status == PkgUldStatus.Uploaded)
+                {
+                    TipMessage.DgkSuc++;
+                }
+                else if (status == PkgUldStatus.UploadFail)
+                {
+                    TipMessage.DgkFail++;
+                }
+                _isUploaderBusy[uploaderKey] = false;
+                if (TipMessage.DgkCount == TipMessage.DgkSuc + TipMessage.DgkFail)
+                {
+                    var count = TipMessage.DgkCount;
+                    var suc = TipMessage.DgkSuc;
+                    var fail = TipMessage.DgkFail;
+                    TipMessage.CloseWindow();
+                    TipMessage.that.Dispatcher.Invoke(() => {
+                        TipMessage.Show("提示", string.Concat("标注文件，提交完成\n 共计:", count,"\n成功回传:",suc,"\n失败回传:",fail), @"../../IconPic/提示.png", WindowType.WorkSpace);
+                        Models.MessageEvent.WorkSpaceMsgToDataSource message = new Models.MessageEvent.WorkSpaceMsgToDataSource();
+                        Events.Publish(message, action => action());
+                    });
+                }
             }
         }
 
