@@ -137,7 +137,7 @@ namespace LabelWorkStation.TaskManager
             catch (SocketException ex)
             {
                 this._isSendError = true;
-                RuntimeLogger.LogException(ex, "TCP发送时出错", "ConnectCallback", "Send(byte[] byteData)");
+                RuntimeLogger.LogException(ex, "TCP发送时出错", "TCPCommClient", "Send(byte[] byteData)");
             }
         }
 
@@ -153,7 +153,7 @@ namespace LabelWorkStation.TaskManager
             catch (Exception ex)
             {
                 this._isSendError = true;
-                RuntimeLogger.LogException(ex, "TCP发送时出错", "ConnectCallback", "SendCallback");
+                RuntimeLogger.LogException(ex, "TCP发送时出错", "TCPCommClient", "SendCallback");
             }
         }
 
@@ -177,7 +177,7 @@ namespace LabelWorkStation.TaskManager
                 }
                 catch (Exception ex)
                 {
-                    RuntimeLogger.LogException(ex, "TCP连接关闭时出错", "ConnectCallback", "Close");
+                    RuntimeLogger.LogException(ex, "TCP连接关闭时出错", "TCPCommClient", "Close");
                 }
             }
             finally
@@ -201,7 +201,7 @@ namespace LabelWorkStation.TaskManager
             }
             catch (Exception ex)
             {
-                RuntimeLogger.LogException(ex, "TCP接收消息时出错", "ConnectCallback", "ReceiveData");
+                RuntimeLogger.LogException(ex, "TCP接收消息时出错", "TCPCommClient", "ReceiveData");
             }
         }
 
@@ -209,11 +209,11 @@ namespace LabelWorkStation.TaskManager
         {
             try
             {
-                int senBytes = this._socket.EndReceive(ar);
-                if (senBytes > 0)
+                int receivedBytes = this._socket.EndReceive(ar);
+                if (receivedBytes > 0)
                 {
-                    this._msgByteArr = new byte[senBytes];
-                    Array.Copy(this.MsgBuffer, 0, _msgByteArr, 0, senBytes);
+                    this._msgByteArr = new byte[receivedBytes];
+                    Array.Copy(this.MsgBuffer, 0, _msgByteArr, 0, receivedBytes);
                     //接收下一个消息 
                     this._socket.BeginReceive(this.MsgBuffer, 0, this.MsgBuffer.Length,
                         SocketFlags.None, new AsyncCallback(ReceiveCallback), null);
@@ -227,7 +227,7 @@ namespace LabelWorkStation.TaskManager
             }
             catch (Exception ex)
             {
-                RuntimeLogger.LogException(ex, "TCP接收消息时出错", "ConnectCallback", "ReceiveCallback");
+                RuntimeLogger.LogException(ex, "TCP接收消息时出错", "TCPCommClient", "ReceiveCallback");
             }
         }
     }

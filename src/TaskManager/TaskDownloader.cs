@@ -151,7 +151,7 @@ namespace LabelWorkStation.TaskManager
                     RuntimeLogger.LogInfo(String.Format("下载{0}成功,位于{1}", OssKey, DownloadFilePath));
                     // 文件解压
                     string errInfo = "";
-                    ZipFileUtil.UPZipFile(DownloadFilePath, PkgFolderPath, ref errInfo);
+                    ZipFileUtil.UnZipFile(DownloadFilePath, PkgFolderPath, ref errInfo);
                     if(!String.IsNullOrEmpty(errInfo))
                     {
                         RuntimeLogger.LogError(String.Format("解压错误：{0}——error:{1}", OssKey, errInfo));

@@ -46,7 +46,7 @@ namespace LabelWorkStation.TaskManager
 
         #region ======方法定义======
         private Dictionary<string, TaskDownloader> _taskDownloaders = new Dictionary<string, TaskDownloader>();
-        private Dictionary<string, FTPTaskDownloader> _ftptaskDownloaders = new Dictionary<string, FTPTaskDownloader>();
+        private Dictionary<string, FTPTaskDownloader> _ftpTaskDownloaders = new Dictionary<string, FTPTaskDownloader>();
         private Dictionary<string, bool> _isDownloaderBusy = new Dictionary<string, bool>();
         private int _downloaderCount = Config.PkgDownloaderCount;
         private bool _isInited = false;
@@ -102,9 +102,9 @@ namespace LabelWorkStation.TaskManager
                 }
                 else if(Config.OperationMode == "FTPMode")
                 {
-                    if (_ftptaskDownloaders.Count > 0)
+                    if (_ftpTaskDownloaders.Count > 0)
                     {
-                        _ftptaskDownloaders = new Dictionary<string, FTPTaskDownloader>();
+                        _ftpTaskDownloaders = new Dictionary<string, FTPTaskDownloader>();
                         _isDownloaderBusy = new Dictionary<string, bool>();
                     }
                     for (int i = 0; i < _downloaderCount; i++)
@@ -113,7 +113,7 @@ namespace LabelWorkStation.TaskManager
                         FTPTaskDownloader downLoader = new FTPTaskDownloader(downloaderKey);
                         downLoader.DownloadCompleteEvent += downLoader_DownloadCompleteEvent;
                         downLoader.DownloadStatusChangeEvent += downLoader_DownloadStatusChangeEvent;
-                        _ftptaskDownloaders.Add(downloaderKey, downLoader);
+                        _ftpTaskDownloaders.Add(downloaderKey, downLoader);
                         _isDownloaderBusy.Add(downloaderKey, false);
                     }
                     RuntimeLogger.LogInfo(String.Format("初始化了{0}个下载器", _downloaderCount));
@@ -208,11 +208,11 @@ namespace LabelWorkStation.TaskManager
             }
             else if(Config.OperationMode == "FTPMode")
             {
-                for (int i = _ftptaskDownloaders.Count - 1; i >= 0; i--)
+                for (int i = _ftpTaskDownloaders.Count - 1; i >= 0; i--)
                 {
-                    if (!_isDownloaderBusy[_ftptaskDownloaders["_DownLoader_" + i].DownloaderKey])
+                    if (!_isDownloaderBusy[_ftpTaskDownloaders["_DownLoader_" + i].DownloaderKey])
                     {
-                        return _ftptaskDownloaders["_DownLoader_" + i];
+                        return _ftpTaskDownloaders["_DownLoader_" + i];
                     }
                 }
             }

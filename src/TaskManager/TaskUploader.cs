@@ -36,7 +36,7 @@ namespace LabelWorkStation.TaskManager
             var thread = new System.Threading.Thread(()=> {
                 try
                 {
-                    string responseBody = WebApiUtil.PostResponseFromUrlUrl(Config.URLController.PostPlotContentURL, message.JsonData, "");
+                    string responseBody = WebApiUtil.PostResponseFromUrl(Config.URLController.PostPlotContentURL, message.JsonData, "");
                     int errCode;
                     string errMsg;
                     var isError = Utility.HttpHelper.IsReturnError(responseBody, out errCode, out errMsg);
@@ -51,7 +51,7 @@ namespace LabelWorkStation.TaskManager
                 }
                 catch (Exception ex)
                 {
-                    RuntimeLogger.LogException(ex, "图像标注信息提交错误", "TaskUploader", "SubmitLabelInfo");
+                    RuntimeLogger.LogException(ex, "图像标注信息提交错误", "TaskUploader", "LabelInfoUpLoad");
                     UploadStatusChangeEvent.Invoke(UploaderKey, PkgUldStatus.UploadFail);
                 }
             });
@@ -82,7 +82,7 @@ namespace LabelWorkStation.TaskManager
                 }
                 catch (Exception ex)
                 {
-                    RuntimeLogger.LogException(ex, "图像标注信息提交错误", "TaskUploader", "SubmitLabelInfo");
+                    RuntimeLogger.LogException(ex, "图像标注信息提交错误", "TaskUploader", "FileUpLoad");
                     UploadStatusChangeEvent.Invoke(UploaderKey, PkgUldStatus.UploadFail);
                 }
             });

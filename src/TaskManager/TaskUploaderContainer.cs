@@ -43,7 +43,7 @@ namespace LabelWorkStation.TaskManager
         {
             if (_isInited)
             {
-                RuntimeLogger.LogError("上传器不可重复初始化", "TaskuUploaderContainer", "InitTaskUploaders");
+                RuntimeLogger.LogError("上传器不可重复初始化", "TaskUploaderContainer", "InitTaskUploaders");
                 return;
             }
             try
@@ -60,7 +60,7 @@ namespace LabelWorkStation.TaskManager
                     var uploader = new TaskUploader(key);
                     _taskUploaders.Add(key, uploader);
                     _isUploaderBusy.Add(key, false);
-                    uploader.UploadStatusChangeEvent += upLoader_UPloadStatusChangeEvent;
+                    uploader.UploadStatusChangeEvent += upLoader_UploadStatusChangeEvent;
                 }
                 RuntimeLogger.LogInfo(string.Format("初始化了{0}个上传器", _uploaderCount));
             }
@@ -70,7 +70,7 @@ namespace LabelWorkStation.TaskManager
             }
         }
 
-        protected void upLoader_UPloadStatusChangeEvent(string uploaderKey, PkgUldStatus status)
+        protected void upLoader_UploadStatusChangeEvent(string uploaderKey, PkgUldStatus status)
         {
             lock (_statusLock)
             {

@@ -19,7 +19,7 @@ namespace LabelWorkStation.Utility
         /// <param name="url">地址</param>
         /// <param name="jsonData">JSON 数据</param>
         /// <param name="contentType">内容类型，为空时为 application/json</param>
-        public static string PostResponseFromUrlUrl(string url, string jsonData, string contentType)
+        public static string PostResponseFromUrl(string url, string jsonData, string contentType)
         {
             using (var client = new WebClient { Encoding = Encoding.UTF8 })
             {

@@ -14,7 +14,7 @@ namespace LabelWorkStation.Utility
         /// <param name="zipFilePath">zip 文件路径</param>
         /// <param name="unZipDir">解压到的文件夹</param>
         /// <param name="errInfo">解压失败时的原因</param>
-        public static void UPZipFile(string zipFilePath, string unZipDir, ref string errInfo)
+        public static void UnZipFile(string zipFilePath, string unZipDir, ref string errInfo)
         {
             try
             {
