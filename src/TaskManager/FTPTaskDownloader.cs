@@ -64,7 +64,7 @@ namespace LabelWorkStation.TaskManager
         }
 
         /// <summary>
-        /// 需下载的t图像数据压缩包
+        /// 需下载的图像数据压缩包
         /// </summary>
         public string ImgPath {
             get;set;
@@ -103,7 +103,7 @@ namespace LabelWorkStation.TaskManager
                 DownloadStatusChangeEvent(ImgPath, PkgDldStatus.Downloading);
                 try
                 {
-                    bool res  = Client.FtpDownload(ImgPath, DownloadFilePath, true);
+                    Client.FtpDownload(ImgPath, DownloadFilePath, true);
                     RuntimeLogger.LogInfo(String.Format("下载{0}成功,位于{1}", ImgPath, DownloadFilePath));
                     // 文件解压
                     string errInfo = "";

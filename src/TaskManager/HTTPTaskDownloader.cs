@@ -79,8 +79,7 @@ namespace LabelWorkStation.TaskManager
                 Dictionary<string, string> parameters = new Dictionary<string,string>();
                 parameters.Add("key",key);
                 string resUrl = "";
-                byte[] allInfos = _httpHelper.Get(parameters, resUrl);
-                return allInfos;
+                return _httpHelper.Get(parameters, resUrl);
             }
             catch (Exception ex)
             {

@@ -55,9 +55,7 @@ namespace LabelWorkStation.TaskManager
         public void Init()
         {
             //** Initialize a socket
-            ProtocolType protocolType = ProtocolType.Tcp;
-            SocketType socketType = System.Net.Sockets.SocketType.Stream;
-            this._socket = new Socket(AddressFamily.InterNetwork, socketType, protocolType);
+            this._socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             this._socket.SendTimeout = (int)(_commTimeOut * 1000);
             this._connectSocketDelegate += ConnectSocket;
         }
@@ -99,7 +97,7 @@ namespace LabelWorkStation.TaskManager
         private string ConnectSocket(IPEndPoint ipep, Socket sock)
         {
             string connect_Msg = "";
-            IAsyncResult CallBackState = sock.BeginConnect(ipep.Address, ipep.Port,
+            sock.BeginConnect(ipep.Address, ipep.Port,
                 new AsyncCallback(ConnectCallback), this._socket);
 
             return connect_Msg;
@@ -148,7 +146,7 @@ namespace LabelWorkStation.TaskManager
                 // Retrieve the socket from the state object.
                 Socket handler = (Socket)ar.AsyncState;
 
-                int sendSize = handler.EndSend(ar);
+                handler.EndSend(ar);
             }
             catch (Exception ex)
             {
@@ -196,7 +194,7 @@ namespace LabelWorkStation.TaskManager
         {
             try
             {
-                IAsyncResult ar = this._socket.BeginReceive(this.MsgBuffer, 0, MsgBuffer.Length,
+                this._socket.BeginReceive(this.MsgBuffer, 0, MsgBuffer.Length,
                     SocketFlags.None, new AsyncCallback(ReceiveCallback), null);
             }
             catch (Exception ex)

@@ -51,7 +51,7 @@ namespace LabelWorkStation.TaskManager
                 return;
             }
             // 获取保存本地的路径
-            this.DownloadFilePath = System.IO.Path.Combine(Config.LocalTempCachePathWithDate, ossKey).Replace('\\', '/');
+            this.DownloadFilePath = Path.Combine(Config.LocalTempCachePathWithDate, ossKey).Replace('\\', '/');
             // 获取保存本地 包 的文件夹的路径
             this.PkgFolderPath = DownloadFilePath + "_zip";
 

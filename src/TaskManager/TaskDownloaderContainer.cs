@@ -137,7 +137,7 @@ namespace LabelWorkStation.TaskManager
             // 发出下载状态变更事件
             Events.Publish(new TaskDldStatusChangeEvent { ImagePath = imagePath, DldStatus = status },action => action());
 
-            #region CommonModule提示框处理多去
+            #region CommonModule提示框处理
             lock (_statusLock)
             {
                 if (TipMessage.DgkCount == 0) return;

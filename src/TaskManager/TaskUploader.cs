@@ -39,7 +39,7 @@ namespace LabelWorkStation.TaskManager
                     string responseBody = WebApiUtil.PostResponseFromUrl(Config.URLController.PostPlotContentURL, message.JsonData, "");
                     int errCode;
                     string errMsg;
-                    var isError = Utility.HttpHelper.IsReturnError(responseBody, out errCode, out errMsg);
+                    var isError = HttpHelper.IsReturnError(responseBody, out errCode, out errMsg);
                     if (isError)
                     {
                         UploadStatusChangeEvent.Invoke(UploaderKey, PkgUldStatus.UploadFail);
@@ -70,7 +70,7 @@ namespace LabelWorkStation.TaskManager
                         throw new NullReferenceException("调用PostPlotContentURL服务方法返回空信息");
                     }
                     string errMsg = "";
-                    var errCode = Utility.WebApiUtil.GetReturnErrCode(responseBody, ref errMsg);
+                    var errCode = WebApiUtil.GetReturnErrCode(responseBody, ref errMsg);
                     if (errCode.HasValue && errCode.Value > 0)
                     {
                         RuntimeLogger.LogError("调用PostPlotContentURL服务方法出错，错误号:" + errCode + ",错误信息:" + errMsg);

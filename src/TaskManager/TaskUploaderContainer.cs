@@ -100,7 +100,7 @@ namespace LabelWorkStation.TaskManager
 
         public void UploadPkg(Models.WebApi.Req_Submit message)
         {
-            dynamic uploader = GetFreeUploader();
+            TaskUploader uploader = GetFreeUploader();
             if (uploader != null)
             {
                 _isUploaderBusy[uploader.UploaderKey] = true;
@@ -132,7 +132,7 @@ namespace LabelWorkStation.TaskManager
             return false;
         }
 
-        private object GetFreeUploader()
+        private TaskUploader GetFreeUploader()
         {
             for (var i = _taskUploaders.Count - 1; i >= 0; i--)
             {
