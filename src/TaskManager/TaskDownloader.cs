@@ -142,7 +142,7 @@ namespace LabelWorkStation.TaskManager
                         {
                             var len = 0;
                             // 通过输入流将文件的内容读取到文件或者内存中。
-                            while ((len = requestStream.Read(buf, 0, 1024)) != 0)
+                            while ((len = requestStream.Read(buf, 0, buf.Length)) != 0)
                             {
                                 fs.Write(buf, 0, len);
                             }
